@@ -447,7 +447,7 @@ namespace Networking {
             UseCC3100Profiles = false;
             SetWirelessMode( WirelessMode.StationMode );
             SetConnectionPolicy(false, false, false, false, false);
-            NetworkConfigSet(NetworkConfig.IpAcquireMethod, 1, new byte[1] { 0x01 });   //set to dhcp
+            NetworkConfigSet(NetworkConfig.IPV4_STA_P2P_CL_DHCP_ENABLE, 1, new byte[1] { 0x01 });   //set to dhcp
 
             var rd = Send( Opcodes.SL_OPCODE_WLAN_WLANCONNECTCOMMAND, Command.PayloadBuilder(  
                 (byte)ap.Security,        //sec_type; 
@@ -688,7 +688,7 @@ namespace Networking {
             byte[] rd = null;
             if ( bssid == null || bssid.Length != 6 ) bssid = new byte[]{ 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             if ( security == WifiSecurityType.Open || password == null ) password = string.Empty;
-            priority = (byte)Math.Min( priority, 7 );
+            priority = (byte)Math.Min( priority, (byte)7 );
             rd = Send( Opcodes.SL_OPCODE_WLAN_PROFILEADD, Command.PayloadBuilder(  
                 (byte)security,
                 (byte)ssid.Length,

@@ -19,12 +19,12 @@ using System.Runtime.CompilerServices;
 namespace Networking
 {
     /// <summary>
-    /// Wiring presets for the profile constructor; the only preset maps to COM2 with pins 22 and
-    /// 23.
+    /// Wiring presets for the profile constructor; each preset maps to COM2 with pins 22 and 23.
     /// </summary>
     public enum InterfaceProfile
     {
         CerbuinoBee_Socket2_CC3100,
+        Reconnect,
     }
 
     public class WifiAdapter : IDisposable
@@ -168,9 +168,10 @@ namespace Networking
         }
 
         /// <summary>
-        /// Creates the driver only once, so a second call while a driver exists does nothing. The
-        /// driver must exist before Name is assigned, because the Name setter writes to it. Both
-        /// event subscriptions are made here, so the driver always reports back to this adapter.
+        /// Creates and starts the driver only once, so a second call while a driver exists does
+        /// nothing; the periodic reset and socket watch timers start with it. The driver must exist
+        /// before Name is assigned, because the Name setter writes to it. Both event subscriptions
+        /// are made here, so the driver always reports back to this adapter.
         /// </summary>
         void InitAdapter(string name, string comPort = "COM2", Cpu.Pin hibernatePin = (Cpu.Pin)22, Cpu.Pin resetPin = Cpu.Pin.GPIO_NONE, bool ExceptionOnStartFailure = true, ILog log = null)
         {
@@ -179,6 +180,9 @@ namespace Networking
 
             wifi = new CC3100Driver(comPort, hibernatePin, resetPin);
             wifi.Log = log;
+            wifi.Start(0, ExceptionOnStartFailure);
+            bouncer = new System.Threading.Timer(BounceNow, null, HalfHour, HalfHour);
+            socketWatcher = new System.Threading.Timer(CheckSockets, null, socketWatchFrequency, socketWatchFrequency);
             Name = name;
             wifi.OnConnectedEvent += wifi_OnConnectedEvent;
             wifi.OnTokenRequestEvent += wifi_OnTokenRequestEvent;
@@ -1062,9 +1066,9 @@ namespace Networking
         }
 
         /// <summary>
-        /// Unhooks the name-service handlers, ignoring any errors. It then clears ShouldReconnect,
-        /// the flag behind StayConnected, before Stop disconnects, and finally shuts down and
-        /// disposes the driver. Those last steps assume a driver exists.
+        /// Unhooks the name-service handlers, ignoring any errors, and stops the timers. It then
+        /// clears ShouldReconnect, the flag behind StayConnected, before Stop disconnects, and
+        /// finally shuts down and disposes the driver. Those last steps assume a driver exists.
         /// </summary>
         public void Dispose()
         {
@@ -1082,6 +1086,8 @@ namespace Networking
 
             }
             catch { }
+            bouncer.Dispose();
+            socketWatcher.Dispose();
             wifi.ShouldReconnect = false;
             Stop();
             wifi.Shutdown();

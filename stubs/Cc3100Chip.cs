@@ -67,8 +67,8 @@ namespace Stubs
 
         SerialPort host;
         byte[] mac;
-        bool powered, autoConnect = true, smartConfig;
-        int generation, services;
+        bool powered, autoConnect = true, smartConfig, joining;
+        int generation, services, joins;
         byte role, activeRole;
         string connectedSsid, apSsid, deviceName, askedToken, tokenValue;
         bool hasAddress;
@@ -122,8 +122,7 @@ namespace Stubs
         /// </summary>
         public static void SignalLost()
         {
-            lock (chip.state)
-                if (chip.connectedSsid != null) chip.Disconnected();
+            lock (chip.state) chip.Disconnected();
         }
 
         string Setting(string key) { return settings[key][0]; }
@@ -166,7 +165,7 @@ namespace Stubs
             powered = false;
             generation++;
             connectedSsid = null;
-            hasAddress = smartConfig = false;
+            hasAddress = smartConfig = joining = false;
             foreach (var s in sockets.Values) s.Socket.Close();
             sockets.Clear();
             fromHost.Clear();
@@ -275,7 +274,7 @@ namespace Stubs
                     if (target != null) Associate(target);
                     break;
                 case 0x8C81: // disconnect
-                    if (connectedSsid != null) Disconnected();
+                    Disconnected();
                     break;
                 case 0x8CB2: // SmartConfig start: the phone app sends the settings' network
                     smartConfig = true;
@@ -351,23 +350,30 @@ namespace Stubs
         /// </summary>
         void TryAutoConnect()
         {
-            if (!powered || !autoConnect || activeRole != 0 || connectedSsid != null) return;
+            if (!powered || !autoConnect || activeRole != 0 || connectedSsid != null || joining) return;
             var ap = profiles.Where(x => x != null).OrderByDescending(x => x.Priority)
                 .Select(x => inRange.FirstOrDefault(a => a.Ssid == x.Ssid && (a.Security == 0 || a.Key == x.Key))).FirstOrDefault(a => a != null);
             if (ap != null) Associate(ap);
         }
 
         /// <summary>
-        /// Joins the access point: the connected event, then the address from DHCP.
+        /// Joins the access point: the connected event, then the address once the access point's
+        /// DHCP server answers (after the time the settings give). A later join or a disconnection
+        /// cancels it.
         /// </summary>
         void Associate(AccessPoint ap)
         {
+            var join = ++joins;
+            joining = true;
             Later(generation, 100, () =>
             {
+                if (join != joins) return;
                 connectedSsid = ap.Ssid;
                 Send(0x0880, Join(new byte[] { 0, (byte)ap.Ssid.Length }, Encoding.UTF8.GetBytes(ap.Ssid.PadRight(32, '\0')), ap.Bssid, new byte[2]));
-                Later(generation, 100, () =>
+                Later(generation, int.Parse(Setting("dhcp.ms")), () =>
                 {
+                    if (join != joins) return;
+                    joining = false;
                     hasAddress = true;
                     Send(0x1825, Join(Reversed(address), Reversed(IPAddress.Parse(Setting("gateway"))), Reversed(IPAddress.Parse(Setting("dns")))));
                     UpdateWebServer();
@@ -377,7 +383,10 @@ namespace Stubs
 
         void Disconnected()
         {
+            joins++;
+            joining = false;
             var ssid = connectedSsid;
+            if (ssid == null) return;
             connectedSsid = null;
             hasAddress = false;
             Send(0x0881, Join(new byte[] { 0, (byte)ssid.Length }, Encoding.UTF8.GetBytes(ssid.PadRight(32, '\0')), new byte[4]));

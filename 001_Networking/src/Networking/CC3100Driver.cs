@@ -229,6 +229,7 @@ namespace Networking {
         /// </summary>
         internal void Start( byte mode = 0, bool ExceptionOnStartFailure = true) {
             BlockingHold.Set();
+            InitWaiter.Reset();
             InitThread = new Thread( Init );                                                    //Start by attempting to connect.
             InitThread.Start();
             InitWaiter.WaitOne( 25000, true );                                                  //wait up to 25 seconds for the device
@@ -321,6 +322,8 @@ namespace Networking {
         }
         
         private void PulseCheck( object o ) {
+            if ( IsDisposing ) return;
+            if ( IsDead || ( ShouldReconnect && HasConnectedBefore && !IsConnected ) ) ResetAndReconnect();
         }
 
         byte[] _ipAddress;
@@ -400,6 +403,7 @@ namespace Networking {
             IsConnected                                 = false;
             startTime                                   = PowerState.Uptime;
             SuppressReConnectionEvent                   = silent;                               //reset all bookkeeping as if it was a cold boot
+            IsInitialized                               = false;
             DelayWatchDog();
             ClearNetworkProperties();
             PendingCommands.Clear();
@@ -671,7 +675,7 @@ namespace Networking {
         }
 
         public void StartSmartConfig(int timeout = 10, string encryptionKey = null) {
-
+            SendAsync( Opcodes.SL_OPCODE_WLAN_SMART_CONFIG_START_COMMAND, Command.PayloadBuilder( timeout, (byte)( encryptionKey == null ? 0 : encryptionKey.Length ), encryptionKey ) );
         }
 
         internal void StopSmartConfig() {
@@ -1082,6 +1086,7 @@ namespace Networking {
                     IsOnline = PopulateNetworkProperties(aResponse.Content); 
                     if ( !IsOnline ) return;
                     IsConnected = true;
+                    HasConnectedBefore = true;
                     Debug.Print( IsOnline ? "We are Online!  :)" : "We are Offline :(");
                     FireConnectedEvent();
                     return;
@@ -1118,7 +1123,7 @@ namespace Networking {
             }
         }
     
-        bool     IsOnline;
+        internal bool IsOnline;
         bool     DeviceHasIP;
         private void FireConnectedEvent() {
 

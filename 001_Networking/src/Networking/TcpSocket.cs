@@ -54,7 +54,7 @@ namespace Networking
 
             byte[] destAddr = new byte[9];
             destAddr[0] = 32;
-            destAddr.Overwrite(1, port.ToBytes());
+            destAddr.Overwrite(1, port.ToBytes(false));
             destAddr.Overwrite(5, destinationIP);
             var response = baseSocket.wifi.Send(Opcodes.SL_OPCODE_SOCKET_CONNECTASYNCCOMMAND,
                         Command.PayloadBuilder((UInt16)0, baseSocket.socketID, destAddr),

@@ -883,6 +883,8 @@ namespace Networking
 
         public void ActivateSmartConfig(int timeout = 7 /*second*/, bool useEncryption = false, String encryptionKey = "smartconfigAES16")
         {
+            wifi.StartSmartConfig(timeout, useEncryption ? encryptionKey : null);
+            SmartConfigActivated = true;
         }
 
         /// <summary>
@@ -915,8 +917,9 @@ namespace Networking
 
         #region Thread Saftey
         /// <summary>
-        /// False whenever Wi-Fi is down; otherwise returns the cached InternetUp flag.
-        /// LastInternetCheck is stamped again only when it is unset or at least 5 s old. Example: a
+        /// False whenever Wi-Fi is down; otherwise returns the cached InternetUp flag, which is
+        /// refreshed from the driver's online state (address, gateway and DNS acquired) whenever
+        /// LastInternetCheck is stamped again: only when it is unset or at least 5 s old. Example: a
         /// read at 10 s stamps 10 s, reads before 15 s leave it, and a read at 15 s stamps again.
         /// </summary>
         public bool ConnectedToInternet
@@ -930,6 +933,7 @@ namespace Networking
                     return InternetUp;
 
                 LastInternetCheck = PowerState.Uptime;
+                InternetUp = wifi.IsOnline;
                 return InternetUp;
             }
         }

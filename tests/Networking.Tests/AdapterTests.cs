@@ -127,7 +127,7 @@ public class AdapterTests
     [Fact]
     public void SmartConfigJoinsTheNetworkThePhoneSends()
     {
-        Helpers.ClearProfiles();
+        Helpers.StoreProfiles();
         using (var wifi = new WifiAdapter())
         {
             var connected = false;

@@ -43,7 +43,7 @@ static class Helpers
 
     public static string Http(string method, string url, string form = null)
     {
-        using (var client = new WebClient())
+        using (var client = new WebClient { Proxy = null })
         {
             if (method == "GET") return client.DownloadString(url);
             client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
@@ -52,12 +52,16 @@ static class Helpers
     }
 
     /// <summary>
-    /// Clears the chip's stored profiles through an adapter of its own.
+    /// Replaces the chip's stored profiles, through an adapter of its own.
     /// </summary>
-    public static void ClearProfiles()
+    public static void StoreProfiles(params AccessPoint[] profiles)
     {
         using (var wifi = new WifiAdapter())
+        {
             wifi.ClearWifiProfiles();
+            foreach (var ap in profiles)
+                wifi.wifi.AddProfile(ap);
+        }
     }
 
     class Output : TextWriter

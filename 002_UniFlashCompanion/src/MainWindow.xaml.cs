@@ -115,7 +115,13 @@ namespace UniFlashCompanion
 
         private void btnBrowse_Click(object sender, RoutedEventArgs e)
         {
-
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    this.txtLocalRoot.Text = dialog.SelectedPath;
+                }
+            }
         }
 
         private void btnGenerate_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Networking;
 using Stubs;
 using Xunit;
@@ -110,6 +112,19 @@ public class AdapterTests
             Cc3100Chip.SignalLost();
             Assert.True(Helpers.Until(() => !wifi.IsConnectedToWifi));
             Assert.Equal(stayConnected, Helpers.Until(() => wifi.IsConnectedToWifi && wifi.IPAddress != null, 25));
+        }
+    }
+
+    [Fact]
+    public void PeriodicResetTimerRunsAndSkipsTheResetWithinTheFirstDay()
+    {
+        var printed = Helpers.Printed();
+        using (var wifi = new WifiAdapter())
+        {
+            var bouncer = (Timer)typeof(WifiAdapter).GetField("bouncer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wifi);
+            bouncer.Change(0, Timeout.Infinite);
+            Assert.True(Helpers.Until(() => printed().Contains("Skipping Periodic Reset because: Last Reset was"), 5));
+            Assert.False(wifi.IsResetting);
         }
     }
 

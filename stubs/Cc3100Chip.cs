@@ -70,7 +70,7 @@ namespace Stubs
         bool powered, autoConnect = true, smartConfig, joining;
         int generation, services, joins;
         byte role, activeRole;
-        string connectedSsid, apSsid, deviceName, askedToken, tokenValue;
+        string connectedSsid, askedToken, tokenValue;
         bool hasAddress;
         TcpListener webServer;
 
@@ -173,12 +173,21 @@ namespace Stubs
         }
 
         /// <summary>
+        /// Runs work on a thread of its own: the chip's radio, sockets and web server work side by
+        /// side and may wait long.
+        /// </summary>
+        static void Run(ThreadStart work)
+        {
+            new Thread(work) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
         /// Runs an action a little later, as the radio would, unless the chip was powered down or
         /// reset in between.
         /// </summary>
         void Later(int gen, int milliseconds, Action action)
         {
-            ThreadPool.QueueUserWorkItem(_ =>
+            Run(() =>
             {
                 Thread.Sleep(milliseconds);
                 lock (state)
@@ -239,8 +248,7 @@ namespace Stubs
                     role = p[0];
                     Send(0x0CB4, Status(0));
                     break;
-                case 0x8CB5: // WLAN configuration set
-                    if (U16At(p, 2) == 0 && U16At(p, 4) == 0) apSsid = Text(p, 8, U16At(p, 6));
+                case 0x8CB5: // WLAN configuration set: the access point's SSID, kept by the radio alone
                     Send(0x0CB5, Status(0));
                     break;
                 case 0x8C83: // profile add
@@ -290,8 +298,7 @@ namespace Stubs
                 case 0x8CB3: // SmartConfig stop
                     smartConfig = false;
                     break;
-                case 0x9C0B: // net application set: the device name
-                    if (U16At(p, 2) == 16 && U16At(p, 4) == 0) deviceName = Text(p, 8, U16At(p, 6));
+                case 0x9C0B: // net application set: the device name, kept by the chip's mDNS alone
                     Send(0x1C0B, Status(0));
                     break;
                 case 0x9C0A: // net application start: 1 web server, 2 DHCP server, 4 mDNS
@@ -308,7 +315,7 @@ namespace Stubs
                 case 0x9C20: // DNS get host by name
                     var name = Text(p, 4, p[0]);
                     var gen = generation;
-                    ThreadPool.QueueUserWorkItem(_ =>
+                    Run(() =>
                     {
                         var ip = hasAddress ? Resolve(name) : null;
                         lock (state)
@@ -463,7 +470,7 @@ namespace Stubs
                     case 0x9406: // connect
                         var remoteEnd = new IPEndPoint(new IPAddress(p.Skip(8).Take(4).ToArray()), p[4] << 8 | p[5]);
                         var gen = generation;
-                        ThreadPool.QueueUserWorkItem(_ =>
+                        Run(() =>
                         {
                             var result = 0;
                             try { s.Connect(remoteEnd); }
@@ -519,7 +526,7 @@ namespace Stubs
             if (ds.Receiving) return;
             ds.Receiving = true;
             var gen = generation;
-            ThreadPool.QueueUserWorkItem(_ =>
+            Run(() =>
             {
                 var waited = 0;
                 byte[] answer = null;
@@ -564,18 +571,18 @@ namespace Stubs
                 webServer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 webServer.Start();
                 var listener = webServer;
-                new Thread(() =>
+                Run(() =>
                 {
                     try
                     {
                         while (true)
                         {
                             var client = listener.AcceptTcpClient();
-                            ThreadPool.QueueUserWorkItem(_ => ServePage(client));
+                            Run(() => ServePage(client));
                         }
                     }
                     catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
+                });
             }
             else if (!wanted && webServer != null)
             {

@@ -21,10 +21,12 @@ public class AdapterTests
     }
 
     [Fact]
-    public void StartsTheChipReadsItsMacAndStartsAgainAfterDispose()
+    public void StartsTheChipReadsItsVersionAndMacAndStartsAgainAfterDispose()
     {
+        var printed = Helpers.Printed();
         using (var wifi = new WifiAdapter())
             Assert.Equal("0800285A3C11", wifi.MacAddress.ToHexString());
+        Assert.Contains("CC3100 Firmware Version = 1.0.0.30, Phy Version = 1.0.3.23, Nwp Version = 2.4.0.2", printed());
         using (var wifi = new WifiAdapter())
             Assert.Equal("0800285A3C11", wifi.MacAddress.ToHexString());
     }

@@ -135,14 +135,18 @@ namespace Stubs
         static byte[] Reversed(IPAddress ip) { return ip.GetAddressBytes().Reverse().ToArray(); }
         static byte[] Words(string dotted) { return dotted.Split('.').SelectMany(v => BitConverter.GetBytes(uint.Parse(v))).ToArray(); }
         static int U16At(byte[] p, int i) { return p[i] | p[i + 1] << 8; }
+        /// <summary>The port (high byte first, at 4) and address (at 8) of a socket command.</summary>
+        static IPEndPoint EndPoint(byte[] p) { return new IPEndPoint(new IPAddress(p.Skip(8).Take(4).ToArray()), p[4] << 8 | p[5]); }
+        int FreeSocket() { return Enumerable.Range(0, MaxSockets).Where(i => !sockets.ContainsKey(i)).DefaultIfEmpty(-1).First(); }
         static string Text(byte[] p, int index, int count) { return Encoding.UTF8.GetString(p, index, count); }
 
         void PinWritten(Cpu.Pin pin, bool level)
         {
             lock (state)
             {
-                if ((int)pin == int.Parse(Setting("hibernate.pin")) && level && !powered) PowerUp();
-                else if (((int)pin == int.Parse(Setting("hibernate.pin")) || (int)pin == int.Parse(Setting("reset.pin"))) && !level) PowerDown();
+                var hibernate = (int)pin == int.Parse(Setting("hibernate.pin"));
+                if (hibernate && level && !powered) PowerUp();
+                else if ((hibernate || (int)pin == int.Parse(Setting("reset.pin"))) && !level) PowerDown();
             }
         }
 
@@ -422,7 +426,7 @@ namespace Stubs
             switch (opcode)
             {
                 case 0x9401: // socket: domain, type, protocol
-                    var id = Enumerable.Range(0, MaxSockets).Where(i => !sockets.ContainsKey(i)).DefaultIfEmpty(-1).First();
+                    var id = FreeSocket();
                     if (id >= 0)
                         sockets[id] = new DeviceSocket
                         {
@@ -441,9 +445,10 @@ namespace Stubs
                 switch (opcode)
                 {
                     case 0x9404: // bind: port and address; no address is the device's own
-                        var ip = new IPAddress(p.Skip(8).Take(4).ToArray());
+                        var local = EndPoint(p);
+                        if (local.Address.Equals(IPAddress.Any)) local.Address = address;
                         s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                        s.Bind(new IPEndPoint(ip.Equals(IPAddress.Any) ? address : ip, p[4] << 8 | p[5]));
+                        s.Bind(local);
                         Send(0x1404, Status(0, sd));
                         break;
                     case 0x9405: // listen
@@ -451,7 +456,7 @@ namespace Stubs
                         Send(0x1405, Status(0, sd));
                         break;
                     case 0x9403: // accept: a waiting connection, else -2
-                        var child = Enumerable.Range(0, MaxSockets).Where(i => !sockets.ContainsKey(i)).DefaultIfEmpty(-1).First();
+                        var child = FreeSocket();
                         var accepted = new byte[24];
                         accepted[2] = sd;
                         if (child < 0 || !s.Poll(0, SelectMode.SelectRead))
@@ -468,7 +473,7 @@ namespace Stubs
                         Send(0x1003, accepted);
                         break;
                     case 0x9406: // connect
-                        var remoteEnd = new IPEndPoint(new IPAddress(p.Skip(8).Take(4).ToArray()), p[4] << 8 | p[5]);
+                        var remoteEnd = EndPoint(p);
                         var gen = generation;
                         Run(() =>
                         {
@@ -483,7 +488,7 @@ namespace Stubs
                         s.Send(p, 4, U16At(p, 0), SocketFlags.None);
                         break;
                     case 0x940D: // send to: length, socket, port, address, data
-                        s.SendTo(p, 12, U16At(p, 0), SocketFlags.None, new IPEndPoint(new IPAddress(p.Skip(8).Take(4).ToArray()), p[4] << 8 | p[5]));
+                        s.SendTo(p, 12, U16At(p, 0), SocketFlags.None, EndPoint(p));
                         break;
                     case 0x940A: // receive: chunk size, socket
                     case 0x940B: // receive from

@@ -135,7 +135,7 @@ public class AdapterTests
     {
         using (var wifi = new WifiAdapter())
         {
-            Assert.True(wifi.WpsConnect("WpsNet", 5));
+            Assert.True(wifi.WpsConnect(null, 2));
             Assert.Equal("WpsNet", wifi.SsidName);
             Assert.Throws<Exception>(() => wifi.WpsConnect("HomeNet", 2));
         }

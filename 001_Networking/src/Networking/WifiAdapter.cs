@@ -631,6 +631,7 @@ namespace Networking
         /// NetworkScan does) and throws if none are found; otherwise it tries only the given name.
         /// Each candidate gets a WPS_PBC connect and up to waitForPress seconds, checked every 100
         /// ms. With three scanned networks and the default 20 s, the call can block about a minute.
+        /// A scanned candidate that fails to connect is passed over for the next; a named one throws.
         /// It stops at the first success and returns whether the device is connected.
         /// </summary>
         public bool WpsConnect(string ssid = null, byte waitForPress = 20, bool stayConnected = true)
@@ -657,7 +658,15 @@ namespace Networking
 
                 var startTime = Microsoft.SPOT.Hardware.PowerState.Uptime;
 
-                wifi.Connect(new AccessPoint() { Ssid = ap.Ssid, Security = Networking.WifiSecurityType.WPS_PBC }, stayConnected, waitForPress);
+                try
+                {
+                    wifi.Connect(new AccessPoint() { Ssid = ap.Ssid, Security = Networking.WifiSecurityType.WPS_PBC }, stayConnected, waitForPress);
+                }
+                catch (Exception)
+                {
+                    if (ssid != null) throw;
+                    continue;
+                }
 
                 while (!wifi.IsConnected && Microsoft.SPOT.Hardware.PowerState.Uptime.Subtract(startTime) < new TimeSpan(0, 0, waitForPress))
                     System.Threading.Thread.Sleep(100);

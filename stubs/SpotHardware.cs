@@ -1,9 +1,11 @@
 /*
  * Stand-ins for the NETMF Microsoft.SPOT.Hardware parts the code calls: the board's pins, its
  * uptime clock and the array helpers. An output pin keeps its level and tells the parts wired to
- * it (the CC3100 stand-in watches its hibernate and reset pins) when it is written.
+ * it (the CC3100 stand-in watches its hibernate and reset pins) when it is written. As on the
+ * board, a pin stays reserved from the port's creation until it is disposed.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace Microsoft.SPOT.Hardware
@@ -21,11 +23,14 @@ namespace Microsoft.SPOT.Hardware
         /// <summary>Raised with the pin and its new level whenever an output pin is written.</summary>
         public static event Action<Cpu.Pin, bool> PinWritten;
 
+        static readonly HashSet<Cpu.Pin> reserved = new HashSet<Cpu.Pin>();
         readonly Cpu.Pin pin;
         bool level;
 
         public OutputPort(Cpu.Pin portId, bool initialState)
         {
+            lock (reserved)
+                if (!reserved.Add(portId)) throw new InvalidOperationException("Pin " + (int)portId + " is already reserved");
             pin = portId;
             Write(initialState);
         }
@@ -44,6 +49,7 @@ namespace Microsoft.SPOT.Hardware
 
         public void Dispose()
         {
+            lock (reserved) reserved.Remove(pin);
         }
     }
 

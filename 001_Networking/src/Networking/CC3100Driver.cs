@@ -1155,8 +1155,11 @@ namespace Networking {
         #region Dispose
         public void Dispose() {
             IsDisposing = true;
+            if ( WatchDogTimer != null ) WatchDogTimer.Dispose();
             port.Close();
             port = null;
+            hibernatePin.Dispose();
+            if ( resetPin != null ) resetPin.Dispose();
         }
         
         #endregion

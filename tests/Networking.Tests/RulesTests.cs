@@ -75,6 +75,13 @@ public class RulesTests
         Assert.Equal(new byte[] { 10, 0, 0, 9 }, DNS.DnsIpFromCache("HOST.example"));
         Assert.False(DNS.DnsCacheContains("old3"));
         Assert.True(DNS.DnsCacheContains("old0"));
+
+        var hour = PowerState.Uptime.Add(TimeSpan.FromHours(1));
+        Assert.InRange(DNS.ParseDnsAnswer(Answer("host.example", 3600, 10, 0, 0, 9)).Expiration, hour.Subtract(TimeSpan.FromSeconds(1)), hour.Add(TimeSpan.FromSeconds(1)));
+        DNS.dnsCache.Clear();
+        DNS.AddAnswersToCache(Answer("other.example", 3600, 10, 0, 0, 8), 31, 1);
+        Assert.Equal(new byte[] { 10, 0, 0, 8 }, DNS.DnsIpFromCache("other.example"));
+        Assert.InRange(((DnsAnswer)DNS.dnsCache[0]).Expiration, hour.Subtract(TimeSpan.FromSeconds(1)), hour.Add(TimeSpan.FromSeconds(1)));
     }
 
     [Fact]

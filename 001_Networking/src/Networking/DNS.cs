@@ -311,15 +311,16 @@ namespace Networking
         }
 
         /// <summary>
-        /// Returns the first A answer found in a response, or null. The header must show a first
-        /// flags byte above 0x80, exactly one question and at least one answer.
+        /// Returns the first A answer found in a response, or null. The header must show the
+        /// response bit (0x80 of the first flags byte), exactly one question and at least one
+        /// answer.
         /// </summary>
         public static DnsAnswer ParseDnsAnswer(Byte[] payload)
         {
             if (payload == null || payload.Length < 12)
                 return null;
 
-            Boolean isResponse = (payload[2] > 0x80);
+            Boolean isResponse = (payload[2] & 0x80) != 0;
             Boolean hasAnswers = (payload.ToUInt16(4, false) == 1);
             Boolean hasZeroAnswerRRs = (payload.ToUInt16(6, false) > 0);
 
@@ -364,12 +365,11 @@ namespace Networking
                     return (DnsAnswer)new DnsAnswer()
                     {
                         // Expiration is uptime plus the TTL in seconds, at 10,000,000 ticks each.
-                        // An int times a uint is computed as a long, so a TTL of 300 gives
-                        // 3,000,000,000 ticks, five minutes, without overflow. The name is stored
-                        // as decoded, without lowercasing.
+                        // The product is taken as a long, so a TTL of 3600 gives an hour without
+                        // overflow. The name is stored as decoded, without lowercasing.
                         Name = questionName,
                         Type = 0x01,
-                        Expiration = PowerState.Uptime + new TimeSpan(10000000 * payload.ToUInt32(loc + 4, false)),
+                        Expiration = PowerState.Uptime + new TimeSpan(10000000L * payload.ToUInt32(loc + 4, false)),
                         Value = Utility.ExtractRangeFromArray(payload, loc + 10, 4)
                     };
             }
@@ -527,8 +527,9 @@ namespace Networking
         /// <summary>
         /// Reads fixed offsets that hold only when each record's name takes exactly two bytes, as a
         /// compression pointer does: type at +2, TTL at +6, data length at +10, data at +12.
-        /// Example: a record at 40 with 4 data bytes puts the next one at 56. Any read outside the
-        /// payload makes the method return an empty array.
+        /// Example: a record at 40 with 4 data bytes puts the next one at 56. Each answer is named
+        /// after the question at offset 12, as ParseDnsAnswer names it, so lookups by the name asked
+        /// find it. Any read outside the payload makes the method return an empty array.
         /// </summary>
         private static DnsAnswer[] ParseAnswers(Byte[] payload, int start, uint count)
         {
@@ -543,8 +544,9 @@ namespace Networking
                     dataLen = Blitter.ToUInt16(Utility.ExtractRangeFromArray(payload, nextSectionPos + 10, 2), 0, false);
                     returnValue[i] = new DnsAnswer()
                     {
+                        Name = DecodeDnsName(payload, 12),
                         Type = Blitter.ToUInt16(Utility.ExtractRangeFromArray(payload, nextSectionPos + 2, 2), 0, false),
-                        Expiration = PowerState.Uptime + new TimeSpan(10000000 * Blitter.ToUInt32(Utility.ExtractRangeFromArray(payload, nextSectionPos + 6, 4), 0, false)),
+                        Expiration = PowerState.Uptime + new TimeSpan(10000000L * Blitter.ToUInt32(Utility.ExtractRangeFromArray(payload, nextSectionPos + 6, 4), 0, false)),
                         Value = Utility.ExtractRangeFromArray(payload, nextSectionPos + 12, dataLen)
                     };
 

@@ -96,6 +96,7 @@ public class RulesTests
         Assert.Equal(new byte[] { 0x63, 0x82, 0x53, 0x63, 53, 1, 8, 61, 7, 1 }, inform.Skip(236).Take(10));
         Assert.Equal(mac, inform.Skip(246).Take(6));
         Assert.Equal(new byte[] { 12, 3, (byte)'d', (byte)'e', (byte)'v', 0xFF }, inform.Skip(252));
+        Assert.Equal(new byte[] { 12, 4, (byte)'d', 0xC3, 0xA9, (byte)'v', 0xFF }, DHCP.ConstructInformMessage(new byte[4], mac, "d\u00e9v").Skip(252));
     }
 
     [Fact]

@@ -13,9 +13,10 @@ namespace Networking
 
         public static Byte[] ConstructInformMessage(Byte[] IP, Byte[] Mac, String Name)
         {
-            // Sized so that the end marker at 254 + name length is the last byte. Mac must be 6
-            // bytes to fit the identifier option.
-            Byte[] rval = new Byte[255 + Name.Length];
+            // Sized so that the end marker at 254 + the name's UTF-8 length is the last byte. Mac
+            // must be 6 bytes to fit the identifier option.
+            Byte[] name = System.Text.Encoding.UTF8.GetBytes(Name);
+            Byte[] rval = new Byte[255 + name.Length];
 
             rval.Overwrite(0, new Byte[] { 0x01, 0x01, 0x06 });
             rval.Overwrite(4, Extensions.GetRandomBytes(4));
@@ -26,9 +27,9 @@ namespace Networking
             rval.Overwrite(240, new Byte[] { 53, 1, 8 });      //Message type: DHCP Inform (8)
             rval.Overwrite(243, new Byte[] { 61, 7, 1 });      //Client Identifier (61), length (7), hardwire type (MAC) = 0x01
             rval.Overwrite(246, Mac);
-            rval.Overwrite(252, new Byte[] { 12, (Byte)Name.Length });
-            rval.Overwrite(254, System.Text.Encoding.UTF8.GetBytes(Name));
-            rval[254 + Name.Length] = 0xFF;
+            rval.Overwrite(252, new Byte[] { 12, (Byte)name.Length });
+            rval.Overwrite(254, name);
+            rval[254 + name.Length] = 0xFF;
 
             return rval;
         }

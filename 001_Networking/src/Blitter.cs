@@ -87,9 +87,9 @@ internal static class Blitter
     }
 
     /// <summary>
-    /// Reads the 8-byte layout written by ToBytes(DateTime): the year in two bytes, low-order
-    /// first, then month, day, hour, minute, second and millisecond. Out-of-range values make the
-    /// DateTime constructor throw.
+    /// Reads the 9-byte layout written by ToBytes(DateTime): the year in two bytes, low-order
+    /// first, then month, day, hour, minute and second, and the millisecond in two bytes, low-order
+    /// first. Out-of-range values make the DateTime constructor throw.
     /// </summary>
     internal static DateTime ToDateTime(this byte[] buffer, int index = 0)
     {
@@ -100,7 +100,7 @@ internal static class Blitter
             (System.Int32)buffer[index + 4],                          //Hour
             (System.Int32)buffer[index + 5],                          //Minute
             (System.Int32)buffer[index + 6],                          //Second
-            (System.Int32)buffer[index + 7]);                         //Millisecond
+                          buffer.ToUInt16(index + 7));                //Millisecond
     }
 
     /// <summary>
@@ -120,7 +120,7 @@ internal static class Blitter
     }
 
     /// <summary>
-    /// Produces the 8 bytes that ToDateTime reads. The hour comes from the 24-hour HH format, so it
+    /// Produces the 9 bytes that ToDateTime reads. The hour comes from the 24-hour HH format, so it
     /// is 0 to 23.
     /// </summary>
     internal static byte[] ToBytes(this DateTime value)
@@ -133,7 +133,7 @@ internal static class Blitter
         returnValue.Add(byte.Parse(value.ToString("HH")));
         returnValue.Add((byte)value.Minute);
         returnValue.Add((byte)value.Second);
-        returnValue.Add((byte)value.Millisecond);
+        returnValue.AddRange(ToBytes((ushort)value.Millisecond));
 
         return returnValue.ToArray();
     }

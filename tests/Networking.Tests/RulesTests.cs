@@ -100,6 +100,13 @@ public class RulesTests
     }
 
     [Fact]
+    public void DateBytesReadBackWithTheirMilliseconds()
+    {
+        var time = new DateTime(2026, 12, 18, 16, 30, 45, 500);
+        Assert.Equal(time, time.ToBytes().ToDateTime());
+    }
+
+    [Fact]
     public void MessagesMatchByOpcodeSocketAndAgeWithWildcardsOnEitherSide()
     {
         var list = new SafeMessageList();

@@ -821,7 +821,7 @@ namespace Networking {
         internal bool RegisterMDnsService( string name = "cc3100-service-3._ipp._udp.local", string text = "dev=CC3100", ushort port = 12345, ushort ttl = 2000 ) {
             int OPTION_FLAGS =    unchecked((int)0x80000001);//the options flag
             var rd = Send( Opcodes.SL_OPCODE_NETAPP_MDNSADVERTISE, Command.PayloadBuilder(
-                (byte)name.Length,
+                (byte)Encoding.UTF8.GetBytes( name ).Length,
                 (byte)text.Length,
                 port,
                 ttl,
@@ -846,7 +846,7 @@ namespace Networking {
         internal bool UnRegisterMDnsService( string name = "cc3100-service-3._ipp._udp.local" ) {
             int OPTION_FLAGS =    0x00000000;//the options flag
             var rd = Send( Opcodes.SL_OPCODE_NETAPP_MDNSADVERTISE, Command.PayloadBuilder(
-                (byte)name.Length,
+                (byte)Encoding.UTF8.GetBytes( name ).Length,
                 (byte)0x0,
                 (ushort)0,
                 (ushort)0,

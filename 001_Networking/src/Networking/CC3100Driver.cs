@@ -240,7 +240,8 @@ namespace Networking {
                     return;
                 }
             }
-            WatchDogTimer = new Timer(PulseCheck, null, 15000, 2000);
+            if ( WatchDogTimer == null ) WatchDogTimer = new Timer(PulseCheck, null, 15000, 2000);
+            else WatchDogTimer.Change( 15000, 2000 );                                           //a restart keeps the one timer
         }
 
 
@@ -318,7 +319,7 @@ namespace Networking {
         }
 
         internal void DelayWatchDog() {
-            WatchDogTimer.Change( 80000, 5000 );
+            if ( WatchDogTimer != null ) WatchDogTimer.Change( 80000, 5000 );                   //none until a start succeeds
         }
         
         private void PulseCheck( object o ) {
@@ -420,9 +421,9 @@ namespace Networking {
                     Thread.Sleep(500);
                 }
             } finally {
-                if ( !IsConnected ) { 
+                if ( WatchDogTimer != null && !IsConnected ) { 
                     WatchDogTimer.Change( 15000, 15000 ); 
-                } else { 
+                } else if ( WatchDogTimer != null ) { 
                     WatchDogTimer.Change( 15000, 2000 ); 
                 }
                 SuppressReConnectionEvent = false;  //the device is connected; (or we timed out)
@@ -570,7 +571,7 @@ namespace Networking {
             var rd = Send( Opcodes.SL_OPCODE_DEVICE_DEVICEGET, Command.PayloadBuilder(
                 new byte[]{0xCC, 0xCC, 0x01, 0x00, 12, 0x00 }  //device get, default device params
                 ), Opcodes.SL_OPCODE_DEVICE_NETAPPDEVICEGETRESPONSE );
-            if ( rd == null || rd.Length < 44  ) return string.Empty;
+            if ( rd == null || rd.Length < 48  ) return string.Empty;
 
 
             var szPhyVersion     = "Phy Version = "      + rd.ToUInt32( 32, true ) + '.' + rd.ToUInt32( 36, true ) + '.' + rd.ToUInt32( 40, true ) + '.' + rd.ToUInt32( 44, true );

@@ -77,6 +77,14 @@ public class AdapterTests
     [Fact]
     public void StoredProfileJoinsAfterResetAndAtTheNextStart()
     {
+        Helpers.StoreProfiles();
+        using (var wifi = new WifiAdapter())
+        {
+            var connected = false;
+            wifi.Connected += w => connected = true;
+            wifi.AutoConnect(Helpers.HomeNet);
+            Assert.True(Helpers.Until(() => connected));
+        }
         using (var wifi = new WifiAdapter())
         {
             var connected = false;

@@ -201,6 +201,7 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
             Assert.Equal(query.Take(2), answer.Take(2));
             Assert.Equal(new byte[] { 127, 0, 0, 2 }, answer.Skip(answer.Length - 4));
             Assert.Null(Ask(peer, 5355, new DNS.DnsQuery("printer").ToBytes()));
+            Assert.Null(Ask(peer, 5355, new DNS.DnsQuery("cc3100-kitchen").ToBytes()));
         }
     }
 

@@ -715,9 +715,9 @@ namespace Networking
 
         /// <summary>
         /// Chooses one of three paths from stored profile slot 0 and ap. If both are empty, it
-        /// opens a pairing access point and waits for a profile. If ap names a different SSID than
-        /// the stored profile, that profile is replaced. Otherwise the stored profile is used. When
-        /// slot 0 is empty but ap is given, the last path runs and ap is not stored.
+        /// opens a pairing access point and waits for a profile. If ap is given and slot 0 is empty
+        /// or names a different SSID, ap is stored in its place. Otherwise the stored profile is
+        /// used.
         /// </summary>
         public void AutoConnect(AccessPoint ap = null)
         {
@@ -776,7 +776,7 @@ namespace Networking
                 wifi.NetworkConfigSet(NetworkConfig.IPV4_STA_P2P_CL_DHCP_ENABLE, 1, new byte[] { 1 });
                 wifi.SetConnectionPolicy(true, false, false, false, false);
             }
-            else if (profile != null && ap != null && ap.Ssid != profile.Ssid)
+            else if (ap != null && (profile == null || ap.Ssid != profile.Ssid))
             {
                 Debug.Print("A different profile was passed in... updating.");
                 wifi.Disconnect();
@@ -1040,9 +1040,9 @@ namespace Networking
             if (System.Diagnostics.Debugger.IsAttached)
                 ttl = 36;
 
-            // A-record queries are answered only if their name contains Name; ANY and SRV queries
-            // only if it contains DNS.ServiceSuffix. Other query types get no reply.
-            if (query.Type == DNS.RecordTypes.A && query.Name.IndexOf(Name) >= 0)
+            // A-record queries are answered only if their name is Name or Name plus ".local"; ANY
+            // and SRV queries only if it contains DNS.ServiceSuffix. Other query types get no reply.
+            if (query.Type == DNS.RecordTypes.A && (query.Name == Name || query.Name == Name + ".local"))
             {
                 response = DNS.ConstructNameResponse(query, IPAddress, ttl, textAttributes ?? LocalDnsTextAttributes ?? null);
             }

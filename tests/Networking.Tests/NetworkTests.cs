@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Networking;
 using Xunit;
@@ -72,8 +73,10 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
         }
         finally
         {
-            udp.StopListening();
-            udp.Close();
+            var listener = (System.Threading.Thread)typeof(UdpSocket).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(udp);
+            udp.Dispose();
+            Assert.True(Helpers.Until(() => !listener.IsAlive, 10));
+            Assert.False(wifi.wifi.ListenersBySocket.Contains(udp.baseSocket.socketID));
         }
     }
 
@@ -109,8 +112,10 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
         }
         finally
         {
-            server.StopListening();
-            server.Close();
+            var listener = (System.Threading.Thread)typeof(TcpSocket).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            server.Dispose();
+            Assert.True(Helpers.Until(() => !listener.IsAlive, 10));
+            Assert.False(wifi.wifi.ListenersBySocket.Contains(server.baseSocket.socketID));
         }
     }
 
@@ -139,8 +144,18 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
                 stream.Write(Ascii("world"), 0, 5);
                 Assert.True(Helpers.Until(() => received == "world", 10));
 
-                client.Close();
+                var other = new TcpListener(IPAddress.Loopback, 8124);
+                other.Start();
+                client.Connect(new byte[] { 127, 0, 0, 1 }, 8124);
                 Assert.Equal(0, stream.Read(buffer, 0, 1));
+                Assert.True(other.Server.Poll(5000000, SelectMode.SelectRead));
+                using (var second = other.AcceptTcpClient())
+                {
+                    other.Stop();
+                    second.ReceiveTimeout = 5000;
+                    client.Close();
+                    Assert.Equal(0, second.GetStream().Read(buffer, 0, 1));
+                }
             }
         }
         finally

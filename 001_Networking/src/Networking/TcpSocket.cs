@@ -46,11 +46,13 @@ namespace Networking
             if (destinationIP == null)
                 return;
 
+            if (ConnectedAddress != null && ConnectedAddress.BytesEqual(destinationIP) && baseSocket.RemotePort == port)
+                return;
+            if (ConnectedAddress != null)
+                baseSocket.Close(false); //connected elsewhere: a new socket is opened below
+
             if (baseSocket.IsClosed)
                 baseSocket = new Socket(baseSocket.wifi, (byte)Domain.AF_INET, (byte)SocketType.SOCK_STREAM, (byte)Protocol);
-
-            if (ConnectedAddress != null && ConnectedAddress.BytesEqual(destinationIP))
-                return;
 
             byte[] destAddr = new byte[9];
             destAddr[0] = 32;
@@ -63,6 +65,7 @@ namespace Networking
             if (response != null && response.ToUInt16(0) == (UInt16)0)
             {
                 ConnectedAddress = destinationIP;
+                baseSocket.RemotePort = port;
                 baseSocket.IsClosed = false;
                 baseSocket.IsClosing = false;
                 baseSocket.wifi.sockets[baseSocket.socketID] = baseSocket;
@@ -199,7 +202,7 @@ namespace Networking
         {
 
             if (message.Length > 0)
-                baseSocket.LastActivity = PowerState.Uptime;
+                sender.LastActivity = PowerState.Uptime;
 
             sender.PendingReceiveBytes -= message.Length;
 
@@ -228,8 +231,9 @@ namespace Networking
 
 
                 }
-                catch
+                catch (Exception e)
                 {
+                    Debug.Print("Failed to handle HTTP request: " + e.Message);
                 }
 
         }
@@ -272,6 +276,7 @@ namespace Networking
         /// </summary>
         public void Close()
         {
+            StopListening();
             if (baseSocket.wifi.ListenersBySocket.Contains(baseSocket.socketID))
                 baseSocket.wifi.ListenersBySocket.Remove(baseSocket.socketID);
             if (baseSocket.wifi.Listeners.Contains(this))
@@ -284,6 +289,9 @@ namespace Networking
         /// </summary>
         public void Dispose()
         {
+            StopListening();
+            if (baseSocket.wifi.ListenersBySocket.Contains(baseSocket.socketID))
+                baseSocket.wifi.ListenersBySocket.Remove(baseSocket.socketID);
             if (baseSocket.wifi.Listeners.Contains(this))
                 baseSocket.wifi.Listeners.Remove(this);
             baseSocket.Close(false);

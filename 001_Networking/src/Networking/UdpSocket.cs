@@ -72,7 +72,7 @@ namespace Networking
         {
             get
             {
-                return !(listenAddress == null);
+                return listenPort > 0;
             }
         }
 
@@ -157,7 +157,8 @@ namespace Networking
 
         void baseSocket_OnDataReceived(Socket sender, byte[] message, byte[] sourceIP, ushort sourcePort)
         {
-            if (bh != null && sender.socketID == baseSocket.socketID)
+            var handler = bh;
+            if (handler != null && sender.socketID == baseSocket.socketID)
             {
                 //Ignore broadcasts from ourself
                 if (sourceIP.BytesEqual(baseSocket.wifi.IPAddress))
@@ -169,7 +170,7 @@ namespace Networking
                 if (message.Length > 0)
                     baseSocket.LastActivity = PowerState.Uptime;
 
-                bh(this, message, sourceIP, sourcePort);
+                handler(this, message, sourceIP, sourcePort);
             }
         }
 
@@ -184,6 +185,7 @@ namespace Networking
 
         public void Close()
         {
+            StopListening();
             if (baseSocket.wifi.ListenersBySocket.Contains(baseSocket.socketID))
                 baseSocket.wifi.ListenersBySocket.Remove(baseSocket.socketID);
             if (baseSocket.wifi.Listeners.Contains(this))
@@ -195,6 +197,9 @@ namespace Networking
 
         public void Dispose()
         {
+            StopListening();
+            if (baseSocket.wifi.ListenersBySocket.Contains(baseSocket.socketID))
+                baseSocket.wifi.ListenersBySocket.Remove(baseSocket.socketID);
             if (baseSocket.wifi.Listeners.Contains(this))
                 baseSocket.wifi.Listeners.Remove(this);
             baseSocket.Close(false);

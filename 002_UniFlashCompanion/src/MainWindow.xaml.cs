@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -102,7 +103,7 @@ namespace UniFlashCompanion
                     Info = fi,
                     IsChecked = fi.Extension == ".html" || fi.Extension == ".js" || fi.Extension == ".css" || fi.Extension == ".jgz" || fi.Extension == ".cgz" || fi.Extension == ".json"
                     || fi.Extension == ".xml" || fi.Extension == ".htm" || fi.Extension == ".jpg" || fi.Extension == ".gif" || fi.Extension == ".png",
-                    FlashPath = txtFlashRoot.Text.TrimEnd('\\') + "/" + fi.FullName.Substring(txtLocalRoot.Text.Length).TrimStart('\\').Replace('\\','/')
+                    FlashPath = txtFlashRoot.Text.TrimEnd('\\', '/') + "/" + fi.FullName.Substring(di.FullName.Length).TrimStart('\\').Replace('\\','/')
                 });
             }
         }
@@ -146,7 +147,7 @@ namespace UniFlashCompanion
 
             foreach (var fic in files.Where(f => f.IsChecked))
             {
-                filenameSourceSink.Append("<Filename name=\"" + fic.FlashPath +
+                filenameSourceSink.Append("<Filename name=\"" + SecurityElement.Escape(fic.FlashPath) +
                     "\">\n<MAX>0x0</MAX>\n<RW>0x0</RW>\n<RO>0x0</RO>\n</Filename>");
             }
             {
@@ -159,7 +160,7 @@ namespace UniFlashCompanion
                 StringBuilder biggy = new StringBuilder();
                 foreach (var fir in files.Where(f => f.IsChecked))
                 {
-                    biggy.Append(templateFileBase.Replace("!FLASH_PATH", fir.FlashPath).Replace("!LOCAL_PATH", fir.Info.FullName));
+                    biggy.Append(templateFileBase.Replace("!FLASH_PATH", SecurityElement.Escape(fir.FlashPath)).Replace("!LOCAL_PATH", SecurityElement.Escape(fir.Info.FullName)));
                 }
                 var tokFile = File.ReadAllText("CC3xxx_template.xml");
                 tokFile = tokFile.Replace("<INSERT_FILES_HERE/>", biggy.ToString());

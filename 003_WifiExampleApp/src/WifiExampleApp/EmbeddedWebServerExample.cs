@@ -32,6 +32,7 @@ namespace WifiExampleApp
             Debug.Print("Gateway: " + wifiAdapter.Gateway.ToAddress());
             Debug.Print("DNS Server: " + wifiAdapter.DomainNameServer.ToAddress());
 
+            wifiAdapter.TokenRequested -= wifiAdapter_TokenRequested; //a reconnect must not add it twice
             wifiAdapter.TokenRequested += wifiAdapter_TokenRequested;
         }
 

@@ -67,10 +67,12 @@ namespace Networking
     public enum SecurityMethod : byte
     {
         SSLv3 = 0,
+        TLSv1_2 = 3,
     }
 
     public enum SecurityCipher : uint
     {
         SSL_RSA_WITH_RC4_128_MD5 = 2,
+        TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA = 16,
     }
 }

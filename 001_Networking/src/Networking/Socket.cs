@@ -292,12 +292,12 @@ namespace Networking
             return SetOption(SocketOptionLevel.SOL_SOCKET, SocketOption.SO_RCVTIMEO, Command.PayloadBuilder(seconds.ToBytes(false), microseconds.ToBytes(false)));
         }
 
-        internal bool SetSecurityMethod(SecurityMethod method = SecurityMethod.SSLv3)
+        internal bool SetSecurityMethod(SecurityMethod method = SecurityMethod.TLSv1_2)
         {
             return SetOption(SocketOptionLevel.SOL_SOCKET, SocketOption.SO_SECMETHOD, Command.PayloadBuilder((byte)method));
         }
 
-        internal bool SetSecurityCipher(SecurityCipher cipher = SecurityCipher.SSL_RSA_WITH_RC4_128_MD5)
+        internal bool SetSecurityCipher(SecurityCipher cipher = SecurityCipher.TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA)
         {
             return SetOption(SocketOptionLevel.SOL_SOCKET, SocketOption.SO_SECURE_CIPHERS, Command.PayloadBuilder((uint)cipher));
         }

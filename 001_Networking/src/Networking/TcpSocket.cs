@@ -300,7 +300,7 @@ namespace Networking
 
     public class SecureSocket : TcpSocket
     {
-        public SecureSocket(CC3100Driver driver, SecurityMethod method = SecurityMethod.SSLv3, SecurityCipher cipher = SecurityCipher.SSL_RSA_WITH_RC4_128_MD5, UInt16 timeout = 10, bool persistent = true)
+        public SecureSocket(CC3100Driver driver, SecurityMethod method = SecurityMethod.TLSv1_2, SecurityCipher cipher = SecurityCipher.TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA, UInt16 timeout = 10, bool persistent = true)
             : base(driver, timeout, persistent, (Protocol)100)
         {
 

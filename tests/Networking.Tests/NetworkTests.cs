@@ -44,6 +44,18 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
 
     static byte[] Ascii(string text) { return Encoding.ASCII.GetBytes(text); }
 
+    /// <summary>
+    /// Disposes a listening socket without StopListening: its listener thread must end and its
+    /// listener entry go.
+    /// </summary>
+    void DisposeStopsListening(IDisposable socket, Networking.Socket baseSocket)
+    {
+        var listener = (System.Threading.Thread)socket.GetType().GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(socket);
+        socket.Dispose();
+        Assert.True(Helpers.Until(() => !listener.IsAlive, 10));
+        Assert.False(wifi.wifi.ListenersBySocket.Contains(baseSocket.socketID));
+    }
+
     [Fact]
     public void LookupAddressResolvesThroughTheChipAndFailsForAnUnknownName()
     {
@@ -73,10 +85,7 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
         }
         finally
         {
-            var listener = (System.Threading.Thread)typeof(UdpSocket).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(udp);
-            udp.Dispose();
-            Assert.True(Helpers.Until(() => !listener.IsAlive, 10));
-            Assert.False(wifi.wifi.ListenersBySocket.Contains(udp.baseSocket.socketID));
+            DisposeStopsListening(udp, udp.baseSocket);
         }
     }
 
@@ -112,10 +121,7 @@ public class NetworkTests : IClassFixture<ConnectedAdapter>
         }
         finally
         {
-            var listener = (System.Threading.Thread)typeof(TcpSocket).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
-            server.Dispose();
-            Assert.True(Helpers.Until(() => !listener.IsAlive, 10));
-            Assert.False(wifi.wifi.ListenersBySocket.Contains(server.baseSocket.socketID));
+            DisposeStopsListening(server, server.baseSocket);
         }
     }
 

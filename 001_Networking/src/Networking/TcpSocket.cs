@@ -289,12 +289,7 @@ namespace Networking
         /// </summary>
         public void Dispose()
         {
-            StopListening();
-            if (baseSocket.wifi.ListenersBySocket.Contains(baseSocket.socketID))
-                baseSocket.wifi.ListenersBySocket.Remove(baseSocket.socketID);
-            if (baseSocket.wifi.Listeners.Contains(this))
-                baseSocket.wifi.Listeners.Remove(this);
-            baseSocket.Close(false);
+            Close();
         }
     }
 

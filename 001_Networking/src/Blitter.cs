@@ -13,12 +13,12 @@ internal static class Blitter
     /// Reads two bytes: with the flag true the first is the low-order byte, with false it is the
     /// high-order byte. Example: bytes 12 34 give 0x3412 or 0x1234.
     /// </summary>
-    internal static UInt16 ToUInt16(this byte[] buffer, Int32 index = 0, bool BigEndian = true)
+    internal static UInt16 ToUInt16(this byte[] buffer, Int32 index = 0, bool littleEndian = true)
     {
         var lsb = buffer[index++];
         var msb = buffer[index];
 
-        if (BigEndian)
+        if (littleEndian)
         {
             return (UInt16)((UInt32)lsb | ((UInt32)msb << 8));
         }
@@ -29,12 +29,12 @@ internal static class Blitter
     /// <summary>
     /// Uses the same byte order as ToUInt16, and the cast wraps, so FF FF reads as -1.
     /// </summary>
-    internal static Int16 ToInt16(this byte[] buffer, Int32 index = 0, bool BigEndian = true)
+    internal static Int16 ToInt16(this byte[] buffer, Int32 index = 0, bool littleEndian = true)
     {
         var lsb = buffer[index++];
         var msb = buffer[index];
 
-        if (BigEndian)
+        if (littleEndian)
         {
             return (Int16)((UInt32)lsb | ((UInt32)msb << 8));
         }
@@ -46,14 +46,14 @@ internal static class Blitter
     /// With false the first byte is the most significant, so 00 00 03 84 reads as 900, as the DNS
     /// code does for TTLs.
     /// </summary>
-    internal static UInt32 ToUInt32(this byte[] buffer, Int32 index = 0, bool BigEndian = true)
+    internal static UInt32 ToUInt32(this byte[] buffer, Int32 index = 0, bool littleEndian = true)
     {
         byte lsb = buffer[index++];
         byte mib = buffer[index++];
         byte mi = buffer[index++];
         byte msb = buffer[index];
 
-        if (BigEndian)
+        if (littleEndian)
         {
             return (UInt32)lsb | ((UInt32)mib << 8) | ((UInt32)mi << 16) | ((UInt32)msb << 24);
         }
@@ -65,7 +65,7 @@ internal static class Blitter
     /// Widens each byte to Int64 before shifting so that bits above 32 are kept; the flag picks the
     /// order as in ToUInt32.
     /// </summary>
-    internal static Int64 ToInt64(this byte[] buffer, Int32 index = 0, bool BigEndian = true)
+    internal static Int64 ToInt64(this byte[] buffer, Int32 index = 0, bool littleEndian = true)
     {
         Int64 lsb = buffer[index++];
         Int64 mib = buffer[index++];
@@ -78,7 +78,7 @@ internal static class Blitter
         Int64 mu = buffer[index];
 
 
-        if (BigEndian)
+        if (littleEndian)
         {
             return lsb | mib << 8 | mi << 16 | msb << 24 | mih << 32 | miu << 40 | mh << 48 | mu << 56;
         }
@@ -94,13 +94,13 @@ internal static class Blitter
     internal static DateTime ToDateTime(this byte[] buffer, int index = 0)
     {
         return new DateTime(
-                         buffer.ToUInt16(index),                      //Year
-            (System.Int32)buffer[index + 2],                          //Month
-            (System.Int32)buffer[index + 3],                          //Day
-            (System.Int32)buffer[index + 4],                          //Hour
-            (System.Int32)buffer[index + 5],                          //Minute
-            (System.Int32)buffer[index + 6],                          //Second
-                          buffer.ToUInt16(index + 7));                //Millisecond
+            buffer.ToUInt16(index),         //Year
+            buffer[index + 2],              //Month
+            buffer[index + 3],              //Day
+            buffer[index + 4],              //Hour
+            buffer[index + 5],              //Minute
+            buffer[index + 6],              //Second
+            buffer.ToUInt16(index + 7));    //Millisecond
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ internal static class Blitter
     /// </summary>
     internal static long TotalMilliseconds(this TimeSpan value)
     {
-        return (long)(value.Ticks / TimeSpan.TicksPerMillisecond);
+        return value.Ticks / TimeSpan.TicksPerMillisecond;
     }
 
     /// <summary>
@@ -141,25 +141,25 @@ internal static class Blitter
     /// <summary>
     /// Reinterprets the bits as unsigned, so -1 becomes FF FF.
     /// </summary>
-    internal static byte[] ToBytes(this Int16 num, bool bigEndian = true)
+    internal static byte[] ToBytes(this Int16 num, bool littleEndian = true)
     {
-        return ToBytes((ushort)num, bigEndian);
+        return ToBytes((ushort)num, littleEndian);
     }
 
     /// <summary>
     /// Does the same for 32 bits: -1 becomes four FF bytes.
     /// </summary>
-    internal static byte[] ToBytes(this Int32 num, bool bigEndian = true)
+    internal static byte[] ToBytes(this Int32 num, bool littleEndian = true)
     {
-        return ToBytes((uint)num, bigEndian);
+        return ToBytes((uint)num, littleEndian);
     }
 
     /// <summary>
     /// True puts the low-order byte first, so 0x1234 gives 34 12, while false gives 12 34.
     /// </summary>
-    internal static byte[] ToBytes(this UInt16 num, bool bigEndian = true)
+    internal static byte[] ToBytes(this UInt16 num, bool littleEndian = true)
     {
-        if (bigEndian)
+        if (littleEndian)
         {
             return new byte[2] { (byte)num, (byte)(num >> 8) };
         }
@@ -170,9 +170,9 @@ internal static class Blitter
     /// <summary>
     /// False writes the high-order byte first, so 900 becomes 00 00 03 84.
     /// </summary>
-    internal static byte[] ToBytes(this UInt32 num, bool bigEndian = true)
+    internal static byte[] ToBytes(this UInt32 num, bool littleEndian = true)
     {
-        if (bigEndian)
+        if (littleEndian)
         {
             return new byte[4]{ 
                        (byte)num, (byte)(num >> 8), (byte)(num >> 16), (byte)(num >> 24) };
@@ -182,9 +182,9 @@ internal static class Blitter
            (byte)(num >> 24), (byte)(num >> 16), (byte)(num >> 8), (byte)num };
     }
 
-    internal static byte[] ToBytes(this UInt64 num, bool bigEndian = true)
+    internal static byte[] ToBytes(this UInt64 num, bool littleEndian = true)
     {
-        if (bigEndian)
+        if (littleEndian)
         {
             return new byte[8]{ 
                            (byte)num, (byte)(num >> 8), (byte)(num >> 16), (byte)(num >> 24), (byte)(num >> 32), (byte)(num >> 40), (byte)(num >> 48), (byte)(num >> 56) };

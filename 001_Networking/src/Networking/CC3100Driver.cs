@@ -575,9 +575,9 @@ namespace Networking {
 
 
             var szPhyVersion     = "Phy Version = "      + rd.ToUInt32( 32, true ) + '.' + rd.ToUInt32( 36, true ) + '.' + rd.ToUInt32( 40, true ) + '.' + rd.ToUInt32( 44, true );
-            var szNplicationVersion = "Nwp Version = "      + rd[28] + '.' + rd[29] + '.' + rd[30] + '.' + rd[31];
+            var szNwpVersion     = "Nwp Version = "      + rd[28] + '.' + rd[29] + '.' + rd[30] + '.' + rd[31];
             var szFWVersion      = "Firmware Version = " + rd.ToUInt32( 12, true ) + '.' + rd.ToUInt32( 16, true ) + '.' + rd.ToUInt32( 20, true ) + '.' + rd.ToUInt32( 24, true );
-            return szFWVersion + ", " + szPhyVersion + ", " + szNplicationVersion;
+            return szFWVersion + ", " + szPhyVersion + ", " + szNwpVersion;
         }
 
         internal bool NetworkAppSet( NetworkApp appID, ushort optionId, byte[] value ) {
@@ -776,8 +776,7 @@ namespace Networking {
         /// <param name="max"></param>
         /// <returns></returns>
         private AccessPointResult[] GetScanResults( byte max = 5 ) {
-            var count = max;
-            var rd = Send( Opcodes.SL_OPCODE_WLAN_SCANRESULTSGETCOMMAND, Command.PayloadBuilder( (byte)0x00, count, (byte)0xCC, (byte)0xCC ), Opcodes.SL_OPCODE_WLAN_SCANRESULTSGETRESPONSE );
+            var rd = Send( Opcodes.SL_OPCODE_WLAN_SCANRESULTSGETCOMMAND, Command.PayloadBuilder( (byte)0x00, max, (byte)0xCC, (byte)0xCC ), Opcodes.SL_OPCODE_WLAN_SCANRESULTSGETRESPONSE );
             if ( rd == null || rd.Length < 48 || rd.ToUInt16( 0, true ) == 0 ) return new AccessPointResult[]{};
             var c = Math.Min( rd.ToUInt16( 0, true ), max );                              //might be 5, could be less.
             var results =  new AccessPointResult[c];
@@ -798,9 +797,9 @@ namespace Networking {
         /// <returns></returns>
         internal short StartService( bool WebServer = true, bool MDnsServer = true, bool DhcpServer = false ) {
             int word = 0x00;
-            word |= WebServer ? 1: 0;
-            word |= MDnsServer ? 4: 0;
-            word |= DhcpServer ? 2: 0;
+            word |= WebServer ? (int)NetworkApp.SL_NET_APP_HTTP_SERVER_ID : 0;
+            word |= MDnsServer ? (int)NetworkApp.SL_NET_APP_MDNS_ID : 0;
+            word |= DhcpServer ? (int)NetworkApp.SL_NET_APP_DHCP_SERVER_ID : 0;
             var rd = Send( Opcodes.SL_OPCODE_NETAPP_START, Command.PayloadBuilder(
                 word), Opcodes.SL_OPCODE_NETAPP_STARTRESPONSE);
             if ( rd == null || rd.Length < 4 ) return -1;
@@ -809,9 +808,9 @@ namespace Networking {
 
         internal short StopService( bool WebServer = true, bool MDnsServer = true, bool DhcpServer = false ) {
             int word = 0x00;
-            word |= WebServer ? 1: 0;
-            word |= MDnsServer ? 4: 0;
-            word |= DhcpServer ? 2: 0;
+            word |= WebServer ? (int)NetworkApp.SL_NET_APP_HTTP_SERVER_ID : 0;
+            word |= MDnsServer ? (int)NetworkApp.SL_NET_APP_MDNS_ID : 0;
+            word |= DhcpServer ? (int)NetworkApp.SL_NET_APP_DHCP_SERVER_ID : 0;
             var rd = Send( Opcodes.SL_OPCODE_NETAPP_STOP, Command.PayloadBuilder(
                 word ), Opcodes.SL_OPCODE_NETAPP_STOPRESPONSE );
             if ( rd == null || rd.Length < 4 ) return -1;
@@ -837,7 +836,7 @@ namespace Networking {
             if ( rd.ToInt16( 0, true ) != 0 ) {
                 Debug.Print("Register error for " + name + ".  Message: " + LookupMdnsError( rd.ToInt16( 0, true ) ) );
             }
-            return rd.ToInt16( 0, true ) == 0 || rd.ToInt16( 0, true ) == (0-201);
+            return rd.ToInt16( 0, true ) == 0 || rd.ToInt16( 0, true ) == -201;
          }
 
 
@@ -857,7 +856,7 @@ namespace Networking {
             ), Opcodes.SL_OPCODE_NETAPP_MDNSADVERTISERESPONSE ); //if the flag is 0 we're good. 
             if ( rd == null || rd.Length < 4 ) return false;
             var error = rd.ToInt16( 0, true );
-            return error == 0 || error == (0-203);
+            return error == 0 || error == -203;
          }
 
 
@@ -903,7 +902,7 @@ namespace Networking {
         }
         private object dnsLock = new object();
         Hashtable DnsCache = new Hashtable( 5);
-        internal byte[] LookupAddress1( string hostname ) { //query the dns server over UDP.
+        internal byte[] LookupAddressOverUdp( string hostname ) { //query the dns server over UDP.
             lock ( dnsLock ) { 
                 hostname     = hostname.Trim().ToLower();
                 UdpSocket sock  = new UdpSocket( this );
@@ -944,8 +943,7 @@ namespace Networking {
                   && ( portBuffer.Count < 3 || portBuffer[2] == 0xCD )
                   && ( portBuffer.Count < 4 || portBuffer[3] == 0xAB )
                   && ( portBuffer.Count < 8 || portBuffer.RawArray( 0 ).ToUInt16( 6, true ) > portBuffer.Count - 7 ) ) { //sync ( 4 bytes ), opcode (4-6), Message Length (6-8)
-                    var nextByte = (byte)port.ReadByte( );
-                    portBuffer.Add( nextByte );
+                    portBuffer.Add( (byte)port.ReadByte( ) );
                     continue;
                 }
 
@@ -1073,12 +1071,11 @@ namespace Networking {
                 case Opcodes.SL_OPCODE_SOCKET_RECVFROMASYNCRESPONSE:                {
                     if ( aResponse.Content == null || aResponse.Content.Length < 4 ) { return; }
                     byte socket = aResponse.Content[2];
-                    var sessionNumber = (int)socket;
                     if ( aResponse.Content.ToUInt16( 0, true ) == 0xFFF8 ) {
                         return; //no else statement on this one
                     }
-                    if ( sockets[sessionNumber] != null  ) {
-                        sockets[sessionNumber].FireReceivedEvent( aResponse );
+                    if ( sockets[socket] != null  ) {
+                        sockets[socket].FireReceivedEvent( aResponse );
                     }
                     return;
                 }

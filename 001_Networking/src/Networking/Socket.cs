@@ -84,9 +84,9 @@ namespace Networking
         /// <summary>
         /// Builds a socket wrapper when an event is fired from the CC3100.
         /// </summary>
-        internal Socket(CC3100Driver cC3000Driver, byte SocketID)
+        internal Socket(CC3100Driver driver, byte SocketID)
         {
-            wifi = cC3000Driver;
+            wifi = driver;
             socketID = SocketID;
             if (socketID < wifi.sockets.Length) wifi.sockets[socketID] = this;
             IsClosed = false;

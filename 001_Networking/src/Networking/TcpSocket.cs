@@ -62,7 +62,7 @@ namespace Networking
                         Command.PayloadBuilder((UInt16)0, baseSocket.socketID, destAddr),
                         baseSocket.socketID, Opcodes.SL_OPCODE_SOCKET_CONNECTASYNCRESPONSE,
                         timeout);
-            if (response != null && response.ToUInt16(0) == (UInt16)0)
+            if (response != null && response.ToUInt16(0) == 0)
             {
                 ConnectedAddress = destinationIP;
                 baseSocket.RemotePort = port;
@@ -119,7 +119,7 @@ namespace Networking
                         byte[] response = baseSocket.Accept();
                         if (response != null)
                         {
-                            status = (Int16)(int)Utility.ExtractValueFromArray(response, 9, 4);
+                            status = (Int16)Utility.ExtractValueFromArray(response, 9, 4);
                             //I'm not sure there is an invalid port value here, 0 is certainly valid for the IpPort in the listening socket, but then the child socket should be filled in
                             var remotePort = new byte[] { response[15], response[16] }.ToUInt16();
                             var remoteIP = new byte[] { response[20], response[19], response[18], response[17] };
@@ -140,7 +140,7 @@ namespace Networking
                                     Reset();
                                 }
                             }
-                            else if (remotePort != (UInt16)0 && !remoteIP.BytesEqual(new byte[4]) && status >= 0)
+                            else if (remotePort != 0 && !remoteIP.BytesEqual(new byte[4]) && status >= 0)
                             {
                                 errorCount = 2;
 
@@ -154,7 +154,7 @@ namespace Networking
                                 client.baseSocket.OnDataReceived += new Socket.ReceivedEventHandler(s_OnDataReceived);
                                 Thread.Sleep(50);
 
-                                while (client != null && listenPort > 0 && !client.baseSocket.IsClosed && !client.baseSocket.IsClosing && !IsResetting && !baseSocket.wifi.IsResetting && ((PowerState.Uptime - client.baseSocket.LastActivity).Ticks < (long)(((UInt64)TimeSpan.TicksPerSecond) * SocketTimeout)))
+                                while (client != null && listenPort > 0 && !client.baseSocket.IsClosed && !client.baseSocket.IsClosing && !IsResetting && !baseSocket.wifi.IsResetting && ((PowerState.Uptime - client.baseSocket.LastActivity).Ticks < TimeSpan.TicksPerSecond * SocketTimeout))
                                 {
                                     if (!client.baseSocket.wifi.PendingCommands.Any(Opcodes.SL_OPCODE_SOCKET_RECVASYNCRESPONSE, client.baseSocket.socketID))
                                         client.baseSocket.TcpReceive(768, false);

@@ -120,16 +120,16 @@ namespace Networking
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                bh += value;
+                dataReceivedHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                bh -= value;
+                dataReceivedHandler -= value;
             }
         }
         Thread listener;
-        UdpReceivedEventHandler bh;
+        UdpReceivedEventHandler dataReceivedHandler;
         ushort listenPort;
         byte[] listenAddress;
         bool IsBound;
@@ -157,7 +157,7 @@ namespace Networking
 
         void baseSocket_OnDataReceived(Socket sender, byte[] message, byte[] sourceIP, ushort sourcePort)
         {
-            var handler = bh;
+            var handler = dataReceivedHandler;
             if (handler != null && sender.socketID == baseSocket.socketID)
             {
                 //Ignore broadcasts from ourself

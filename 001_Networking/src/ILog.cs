@@ -4,5 +4,5 @@
 public interface ILog
 {
 	bool IsVerbose { get; set; }
-	void PrintLine(string p);
+	void PrintLine(string line);
 }

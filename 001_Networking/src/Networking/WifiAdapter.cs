@@ -175,7 +175,7 @@ namespace Networking
         /// </summary>
         void InitAdapter(string name, string comPort = "COM2", Cpu.Pin hibernatePin = (Cpu.Pin)22, Cpu.Pin resetPin = Cpu.Pin.GPIO_NONE, bool ExceptionOnStartFailure = true, ILog log = null)
         {
-            if (wifi != null && wifi != null)
+            if (wifi != null)
                 return;
 
             wifi = new CC3100Driver(comPort, hibernatePin, resetPin);
@@ -326,7 +326,7 @@ namespace Networking
                         nbns = OpenUdpSocket();
                         nbns.PollFrequency = 400;
                         nbns.OnDataReceived += nbns_OnDataReceived;
-                        nbns.Listen((ushort)137); //Bind to NetBIOS Name Service Port
+                        nbns.Listen(137); //Bind to NetBIOS Name Service Port
                     }
 
                 }
@@ -584,8 +584,7 @@ namespace Networking
         /// </summary>
         public Socket OpenSocket(SocketType type = SocketType.DGRAM, Protocol protocol = Protocol.UDP, AddressFamily family = AddressFamily.INET)
         {
-            var s = new Socket(wifi, (byte)family, (byte)type, (byte)protocol);
-            return s;
+            return new Socket(wifi, (byte)family, (byte)type, (byte)protocol);
         }
 
         public TcpSocket OpenTcpSocket()
@@ -984,10 +983,10 @@ namespace Networking
         /// <summary>
         /// Resolves a host name through the driver; returns null without a driver.
         /// </summary>
-        public byte[] LookupAddress(string p)
+        public byte[] LookupAddress(string hostname)
         {
             if (wifi != null)
-                return wifi.LookupAddress(p);
+                return wifi.LookupAddress(hostname);
             return null;
         }
 
@@ -1044,12 +1043,12 @@ namespace Networking
             // and SRV queries only if it contains DNS.ServiceSuffix. Other query types get no reply.
             if (query.Type == DNS.RecordTypes.A && (query.Name == Name || query.Name == Name + ".local"))
             {
-                response = DNS.ConstructNameResponse(query, IPAddress, ttl, textAttributes ?? LocalDnsTextAttributes ?? null);
+                response = DNS.ConstructNameResponse(query, IPAddress, ttl, textAttributes ?? LocalDnsTextAttributes);
             }
             else if ((query.Type == DNS.RecordTypes.ANY || query.Type == DNS.RecordTypes.SRV))
             {
                 if (query.Name.IndexOf(DNS.ServiceSuffix) >= 0)
-                    response = DNS.ConstructNameResponse(query, IPAddress, ttl, textAttributes ?? LocalDnsTextAttributes ?? null);
+                    response = DNS.ConstructNameResponse(query, IPAddress, ttl, textAttributes ?? LocalDnsTextAttributes);
             }
 
             if (response != null)

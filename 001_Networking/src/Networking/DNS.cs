@@ -186,8 +186,6 @@ namespace Networking
         /// </summary>
         public static Byte[] ConstructNameResponse(DnsQuery query, byte[] IP, UInt32 ttl = 900, String[] txtEntries = null)
         {
-            Byte[] rval;
-
             ListOfByte payloadData = new ListOfByte();
             string queryName = query.Name;
             // The host name always ends in .local here, so dev becomes dev.local, and the SRV
@@ -282,9 +280,7 @@ namespace Networking
                     payloadData.AddRange(responseTXT.ToBytes());
             }
 
-            rval = payloadData.ToArray();
-
-            return rval;
+            return payloadData.ToArray();
         }
 
         /// <summary>
@@ -321,10 +317,10 @@ namespace Networking
                 return null;
 
             Boolean isResponse = (payload[2] & 0x80) != 0;
-            Boolean hasAnswers = (payload.ToUInt16(4, false) == 1);
-            Boolean hasZeroAnswerRRs = (payload.ToUInt16(6, false) > 0);
+            Boolean hasOneQuestion = (payload.ToUInt16(4, false) == 1);
+            Boolean hasAnswers = (payload.ToUInt16(6, false) > 0);
 
-            if (isResponse && hasAnswers && hasZeroAnswerRRs)
+            if (isResponse && hasOneQuestion && hasAnswers)
             {
                 Byte[] endValue = { 0x00, 0x01, 0x00, 0x01 };
                 String questionName = DecodeDnsName(payload, 12);
@@ -362,14 +358,14 @@ namespace Networking
                 }
 
                 if (loc != -1)
-                    return (DnsAnswer)new DnsAnswer()
+                    return new DnsAnswer()
                     {
-                        // Expiration is uptime plus the TTL in seconds, at 10,000,000 ticks each.
+                        // Expiration is uptime plus the TTL in seconds, at TicksPerSecond each.
                         // The product is taken as a long, so a TTL of 3600 gives an hour without
                         // overflow. The name is stored as decoded, without lowercasing.
                         Name = questionName,
-                        Type = 0x01,
-                        Expiration = PowerState.Uptime + new TimeSpan(10000000L * payload.ToUInt32(loc + 4, false)),
+                        Type = (ushort)RecordTypes.A,
+                        Expiration = PowerState.Uptime + new TimeSpan(TimeSpan.TicksPerSecond * payload.ToUInt32(loc + 4, false)),
                         Value = Utility.ExtractRangeFromArray(payload, loc + 10, 4)
                     };
             }
@@ -487,7 +483,7 @@ namespace Networking
         /// </summary>
         public static void AddAnswerToCache(DnsAnswer answer)
         {
-            if (answer.Type == 0x01)
+            if (answer.Type == (ushort)RecordTypes.A)
             {
                 if (dnsCache.Contains(answer))
                     dnsCache[dnsCache.IndexOf(answer)] = answer;
@@ -508,7 +504,7 @@ namespace Networking
 
             foreach (DnsAnswer answer in dnsAnswers)
             {
-                if (answer.Type == 0x01)
+                if (answer.Type == (ushort)RecordTypes.A)
                 {
                     if (dnsCache.Contains(answer))
                         dnsCache[dnsCache.IndexOf(answer)] = answer;
@@ -546,7 +542,7 @@ namespace Networking
                     {
                         Name = DecodeDnsName(payload, 12),
                         Type = Blitter.ToUInt16(Utility.ExtractRangeFromArray(payload, nextSectionPos + 2, 2), 0, false),
-                        Expiration = PowerState.Uptime + new TimeSpan(10000000L * Blitter.ToUInt32(Utility.ExtractRangeFromArray(payload, nextSectionPos + 6, 4), 0, false)),
+                        Expiration = PowerState.Uptime + new TimeSpan(TimeSpan.TicksPerSecond * Blitter.ToUInt32(Utility.ExtractRangeFromArray(payload, nextSectionPos + 6, 4), 0, false)),
                         Value = Utility.ExtractRangeFromArray(payload, nextSectionPos + 12, dataLen)
                     };
 
@@ -598,13 +594,13 @@ namespace Networking
 
             while (loc < buffer.Length && buffer[loc] != 0x00)
             {
-                if (loc + 1 + (int)buffer[loc] > buffer.Length)
+                if (loc + 1 + buffer[loc] > buffer.Length)
                     return null;
 
                 if (loc != start)
                         returnValue = Utility.CombineArrays(returnValue, new byte[] { 0x2E } );
 
-                returnValue = Utility.CombineArrays(returnValue, Utility.ExtractRangeFromArray(buffer, loc + 1, (int)buffer[loc]) );
+                returnValue = Utility.CombineArrays(returnValue, Utility.ExtractRangeFromArray(buffer, loc + 1, buffer[loc]) );
 
                 loc = start + returnValue.Length + 1;
             }

@@ -31,7 +31,7 @@ namespace Networking {
                     throw new ArgumentException("Invalid ssid length detected.");
                 }
                 ap.Ssid = Extensions.DecodeToString(raw, 0, raw[32]);
-                ap.Security = (WifiSecurityType)((raw[33] == 3) ? 2 : raw[33]);
+                ap.Security = (raw[33] == 3) ? WifiSecurityType.WPA_WPA2 : (WifiSecurityType)raw[33];
                 ap.MacAddress = Utility.ExtractRangeFromArray(raw, 34, 6);
                 ap.SignalStrength = raw[40];
             } catch {

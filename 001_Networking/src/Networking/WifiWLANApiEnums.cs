@@ -33,7 +33,7 @@ namespace Networking
 
     public enum GeneralConfig : ushort
     {
-        COUNTRY_CODE             = (ushort)9,
+        COUNTRY_CODE             = 9,
         STA_TX_POWER             = 10,
         AP_TX_POWER              = 11,
         INFO_ELEMENT             = 16,

@@ -421,10 +421,12 @@ namespace Networking {
                     Thread.Sleep(500);
                 }
             } finally {
-                if ( WatchDogTimer != null && !IsConnected ) { 
-                    WatchDogTimer.Change( 15000, 15000 ); 
-                } else if ( WatchDogTimer != null ) { 
-                    WatchDogTimer.Change( 15000, 2000 ); 
+                if ( WatchDogTimer != null ) {                                                  //none until a start succeeds
+                    if ( !IsConnected ) { 
+                        WatchDogTimer.Change( 15000, 15000 ); 
+                    } else { 
+                        WatchDogTimer.Change( 15000, 2000 ); 
+                    }
                 }
                 SuppressReConnectionEvent = false;  //the device is connected; (or we timed out)
                 IsResetting               = false;

@@ -506,12 +506,7 @@ namespace Networking
             {
                 if (answer.Type == (ushort)RecordTypes.A)
                 {
-                    if (dnsCache.Contains(answer))
-                        dnsCache[dnsCache.IndexOf(answer)] = answer;
-                    else
-                        dnsCache.Add(answer);
-
-                    RemoveExpiredAnswers();
+                    AddAnswerToCache(answer);
 
                     //We are throwing away additional RRs but DNS is RUDP, 
                     //rendering the whole thing pretty useless for PTR sync

@@ -976,7 +976,11 @@ namespace Networking {
                             || message.Opcode == Opcodes.SL_OPCODE_DEVICE_DEVICEASYNCFATALERROR 
                             || message.Opcode == Opcodes.SL_OPCODE_FREE_BSD_RECV_BUFFER;
 
-                        Responses.Add(message);
+                        lock ( WaiterOpCodes ) {                                                //a reply that a Send waits on is returned when that Send takes it
+                            foreach ( PendingCommand waiter in WaiterOpCodes.Keys )
+                                if ( waiter.WaitOpcode == message.Opcode && ( waiter.WaitSocket == 255 || waiter.WaitSocket == message.WaitSocket ) ) message.ResponseReturned = false;
+                            Responses.Add(message);
+                        }
                         LastResponse =  PowerState.Uptime;
                         BlockingHold.Set();  //allow waiting commands to resume
                         ResponseReadyFlag.Set();
@@ -1003,11 +1007,14 @@ namespace Networking {
         internal byte[] Send( Opcodes opcode, byte[] payload, byte waitSocket, Opcodes waitOpcode, uint timeout = 3000 ) {
             TimeSpan dt      = PowerState.Uptime;
 
-            PendingCommands.Add(new PendingCommand() { Opcode = opcode, Content = payload, WaitOpcode = waitOpcode, WaitSocket = waitSocket }); //add command directive to pending queue
+            var command      = new PendingCommand() { Opcode = opcode, Content = payload, WaitOpcode = waitOpcode, WaitSocket = waitSocket };
             if ( waitOpcode == Opcodes.SL_OPCODE_UNKOWN ) timeout = 0;
+            else lock ( WaiterOpCodes ) WaiterOpCodes[command] = waitOpcode;                   //Read() keeps the awaited reply from the dispatcher until it is taken here
+            PendingCommands.Add( command ); //add command directive to pending queue
             while ( timeout > 0 && !Responses.Any( waitOpcode, waitSocket, dt.Ticks ) && PowerState.Uptime.Subtract( dt ) < new TimeSpan( 0, 0, 0, 0, (int)timeout ) ) { //wait up to N ms for the response
                 BlockingHold.WaitOne( 30, false );
             }
+            lock ( WaiterOpCodes ) WaiterOpCodes.Remove( command );
             if ( Responses.Any( waitOpcode, waitSocket, dt.Ticks ) && timeout > 0 ) {
                 var rd = Responses.NextWhere( waitOpcode, waitSocket, dt.Ticks );
                 byte[] data = null;

@@ -586,7 +586,7 @@ namespace Stubs
                             Run(() => ServePage(client));
                         }
                     }
-                    catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
+                    catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException) { }
                 });
             }
             else if (!wanted && webServer != null)

@@ -114,7 +114,7 @@ namespace Networking {
 
         internal Socket[]                sockets                = new Socket[MaxSockets + 10];
         internal Hashtable               ListenersBySocket      = new Hashtable();
-        internal Hashtable               WaiterOpCodes          = new Hashtable();
+        internal SafeMessageList         WaiterOpCodes          = new SafeMessageList();
         internal ManualResetEvent        InitWaiter             = new ManualResetEvent(false);
         internal ArrayList               Listeners              = new ArrayList();
         internal SafeMessageList         PendingCommands        = new SafeMessageList();
@@ -977,8 +977,7 @@ namespace Networking {
                             || message.Opcode == Opcodes.SL_OPCODE_FREE_BSD_RECV_BUFFER;
 
                         lock ( WaiterOpCodes ) {                                                //a reply that a Send waits on is returned when that Send takes it
-                            foreach ( PendingCommand waiter in WaiterOpCodes.Keys )
-                                if ( waiter.WaitOpcode == message.Opcode && ( waiter.WaitSocket == 255 || waiter.WaitSocket == message.WaitSocket ) ) message.ResponseReturned = false;
+                            if ( WaiterOpCodes.Any( message.Opcode, message.WaitSocket ) ) message.ResponseReturned = false;
                             Responses.Add(message);
                         }
                         LastResponse =  PowerState.Uptime;
@@ -1009,7 +1008,7 @@ namespace Networking {
 
             var command      = new PendingCommand() { Opcode = opcode, Content = payload, WaitOpcode = waitOpcode, WaitSocket = waitSocket };
             if ( waitOpcode == Opcodes.SL_OPCODE_UNKOWN ) timeout = 0;
-            else lock ( WaiterOpCodes ) WaiterOpCodes[command] = waitOpcode;                   //Read() keeps the awaited reply from the dispatcher until it is taken here
+            else WaiterOpCodes.Add( command );                                                   //Read() keeps the awaited reply from the dispatcher until it is taken here
             PendingCommands.Add( command ); //add command directive to pending queue
             while ( timeout > 0 && !Responses.Any( waitOpcode, waitSocket, dt.Ticks ) && PowerState.Uptime.Subtract( dt ) < new TimeSpan( 0, 0, 0, 0, (int)timeout ) ) { //wait up to N ms for the response
                 BlockingHold.WaitOne( 30, false );
